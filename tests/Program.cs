@@ -37,13 +37,14 @@ namespace SchemaplicSrvSr.Tests
             return Process.Start(info);
         }
 
-        private static void RunExe(string hubUrl, string command, TopshelfExitCode exitCode)
+        private static string RunExe(string hubUrl, string command, TopshelfExitCode exitCode)
         {
             using (Process exe = StartExe(hubUrl, command))
             {
-                exe.StandardOutput.ReadToEnd();
+                string output = exe.StandardOutput.ReadToEnd();
                 exe.WaitForExit();
                 Assert.Equal((int)exitCode, exe.ExitCode);
+                return output;
             }
         }
 
@@ -116,6 +117,15 @@ namespace SchemaplicSrvSr.Tests
         {
             RunExe(hubUrl, "", TopshelfExitCode.StartServiceFailed);
             Assert.Contains(ServerTests.Log(), e => e.EntryType == EventLogEntryType.Error && e.Message.StartsWith("SignalRService::Start" + Environment.NewLine + "System.Exception: " + error));
+        }
+
+        [Fact]
+        public void InstallAndUninstallRunTheirActions()
+        {
+            Assert.Contains("\"SignalR Server\"", RunExe("http://localhost:8083", "install", TopshelfExitCode.Ok));
+            RunExe("http://localhost:8083", "uninstall", TopshelfExitCode.Ok);
+            Assert.Contains(ServerTests.Log(), e => e.Source == "SignalR Server" && e.Message.StartsWith("Service installé le " + DateTime.Now.ToShortDateString()));
+            Assert.Contains(ServerTests.Log(), e => e.Source == "SignalR Server" && e.Message.StartsWith("Service désinstallé le " + DateTime.Now.ToShortDateString()));
         }
     }
 }

@@ -71,5 +71,25 @@ namespace SchemaplicSrvSr.Tests
             Assert.Contains(Log(), e => e.Message.StartsWith("System.InvalidOperationException: " + marker));
             Assert.Contains(Log(), e => e.Message.StartsWith("System.ArgumentException: inner " + marker));
         }
+
+        [Fact]
+        public void LoggerKeepsItsRules()
+        {
+            string marker = Guid.NewGuid().ToString();
+            Logger.LogDebug("off " + marker, false);
+            Logger.LogDebug("on " + marker, true);
+            Logger.LogInformation(marker + new string('x', 40000));
+            Logger.LogObjectDump(new { Name = marker }, "thing");
+            Assert.Throws<ArgumentNullException>(() => Logger.LogException(null));
+
+            var entries = Log().Where(e => e.Message.Contains(marker)).ToArray();
+            Assert.DoesNotContain(entries, e => e.Message.StartsWith("off "));
+            Assert.Contains(entries, e => e.Message == "on " + marker);
+            string truncated = entries.Single(e => e.Message.StartsWith(marker + "x")).Message;
+            Assert.Equal(30000, truncated.Length);
+            Assert.EndsWith("x... | Log Message Truncated [ Limit: 30000 ]", truncated);
+            string newLine = Environment.NewLine;
+            Assert.Contains(entries, e => e.Message == "thing object dump:" + newLine + "{" + newLine + "  \"Name\": \"" + marker + "\"" + newLine + "}");
+        }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for Topshelf, which the NuGet registry here does not serve: it hosts the service in the console.
+// Stand-in for Topshelf, which the NuGet registry here does not serve. It hosts the service in the console;
+// this machine has no Windows service manager, so the install and uninstall commands register nothing.
 using System;
 using System.Threading;
 using Topshelf.HostConfigurators;
@@ -68,7 +69,9 @@ namespace Topshelf.HostConfigurators
     public class HostConfigurator : HostControl
     {
         private readonly ManualResetEvent m_Stopped = new ManualResetEvent(false);
+        private readonly ServiceRecoveryConfigurator m_Recovery = new ServiceRecoveryConfigurator();
         private Action<Exception> m_OnException = ex => { };
+        private Action m_AfterInstall = () => { }, m_AfterUninstall = () => { };
         private Func<HostControl, bool> m_Start, m_Stop;
         private string m_ServiceName, m_DisplayName, m_Description;
         private TopshelfExitCode m_ExitCode;
@@ -82,17 +85,14 @@ namespace Topshelf.HostConfigurators
             m_Stop = host => service.Stopped(instance, host);
         }
 
-        public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configure) => configure(new ServiceRecoveryConfigurator());
+        public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configure) => configure(m_Recovery);
 
         public void OnException(Action<Exception> action) => m_OnException += action;
 
-        public void AfterInstall(Action<HostConfigurator> action)
-        {
-        }
+        // The actions get this configurator, which holds the settings the service was installed with.
+        public void AfterInstall(Action<HostConfigurator> action) => m_AfterInstall += () => action(this);
 
-        public void AfterUninstall(Action action)
-        {
-        }
+        public void AfterUninstall(Action action) => m_AfterUninstall += action;
 
         public void SetDescription(string description) => m_Description = description;
 
@@ -108,6 +108,12 @@ namespace Topshelf.HostConfigurators
 
         internal TopshelfExitCode Run(string command)
         {
+            if (command == "install" || command == "uninstall")
+            {
+                Console.WriteLine("\"{0}\" ({1}, {2}; restart after {3} min) is not {4}ed: no service manager here.", m_ServiceName, m_DisplayName, m_Description, m_Recovery.RestartDelay, command);
+                (command == "install" ? m_AfterInstall : m_AfterUninstall)();
+                return TopshelfExitCode.Ok;
+            }
             if (command != "run")
             {
                 Console.WriteLine("Unknown command: " + command);
