@@ -15,15 +15,12 @@ namespace SchemaplicSrvSr.Tests
 {
     public class ProgramTests
     {
-        // Starts the exe in a new folder, under a terminal so that Ctrl+C reaches it as it reaches a user's.
+        // Starts the exe alone in a new folder, under a terminal so that Ctrl+C reaches it as it reaches a user's.
         private static Process StartExe(string hubUrl, string command = "")
         {
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             string exe = typeof(SignalRService).Assembly.Location;
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            File.Copy(exe, Path.Combine(folder, "SchemaplicSrvSr.exe"));
             File.WriteAllText(Path.Combine(folder, "SchemaplicSrvSr.exe.config"), File.ReadAllText(exe + ".config").Replace("http://localhost:8080", hubUrl));
             var info = new ProcessStartInfo("script", "-qec \"mono SchemaplicSrvSr.exe " + command + "\" /dev/null")
             {
@@ -72,7 +69,7 @@ namespace SchemaplicSrvSr.Tests
         }
 
         [Fact]
-        public async Task StartsRelaysToTheOthersAndStopsOnCtrlC()
+        public async Task StartsAloneRelaysToTheOthersAndStopsOnCtrlC()
         {
             using (Process exe = StartExe("http://localhost:8081"))
             {

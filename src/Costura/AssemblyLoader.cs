@@ -177,6 +177,7 @@ namespace Costura
 
         static int isAttached;
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             if (Interlocked.Exchange(ref isAttached, 1) == 1)
