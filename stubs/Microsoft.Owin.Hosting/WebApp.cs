@@ -135,15 +135,17 @@ namespace Microsoft.Owin.Hosting
 
         public override void Flush()
         {
-            Interlocked.Exchange(ref m_SendHeaders, null)?.Invoke();
+            SendHeaders();
             m_Inner.Flush();
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            Flush();
+            SendHeaders();
             m_Inner.Write(buffer, offset, count);
         }
+
+        private void SendHeaders() => Interlocked.Exchange(ref m_SendHeaders, null)?.Invoke();
 
         public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
