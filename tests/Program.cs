@@ -103,8 +103,9 @@ namespace SchemaplicSrvSr.Tests
                     }
                 }
             }
-            Assert.Contains(ServerTests.Log(), e => e.Message == "Service à l'écoute sur http://localhost:8081");
-            Assert.Contains(ServerTests.Log(), e => e.Message == "FromSchemaplic: two");
+            var log = ServerTests.Log();
+            Assert.Contains(log, e => e.Message == "Service à l'écoute sur http://localhost:8081");
+            Assert.Contains(log, e => e.Message == "FromSchemaplic: two");
         }
 
         [Theory]
@@ -121,8 +122,9 @@ namespace SchemaplicSrvSr.Tests
         {
             Assert.Contains("\"SignalR Server\"", RunExe("http://localhost:8083", "install", TopshelfExitCode.Ok));
             RunExe("http://localhost:8083", "uninstall", TopshelfExitCode.Ok);
-            Assert.Contains(ServerTests.Log(), e => e.Source == "SignalR Server" && e.Message.StartsWith("Service installé le " + DateTime.Now.ToShortDateString()));
-            Assert.Contains(ServerTests.Log(), e => e.Source == "SignalR Server" && e.Message.StartsWith("Service désinstallé le " + DateTime.Now.ToShortDateString()));
+            var log = ServerTests.Log();
+            Assert.Contains(log, e => e.Source == "SignalR Server" && e.Message.StartsWith("Service installé le " + DateTime.Now.ToShortDateString()));
+            Assert.Contains(log, e => e.Source == "SignalR Server" && e.Message.StartsWith("Service désinstallé le " + DateTime.Now.ToShortDateString()));
         }
     }
 }

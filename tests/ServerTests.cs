@@ -68,8 +68,9 @@ namespace SchemaplicSrvSr.Tests
                 await connection.Start();
                 Assert.Contains(marker, (await Assert.ThrowsAnyAsync<Exception>(() => hub.Invoke("Fail", marker))).Message);
             }
-            Assert.Contains(Log(), e => e.Message.StartsWith("System.InvalidOperationException: " + marker));
-            Assert.Contains(Log(), e => e.Message.StartsWith("System.ArgumentException: inner " + marker));
+            var log = Log();
+            Assert.Contains(log, e => e.Message.StartsWith("System.InvalidOperationException: " + marker));
+            Assert.Contains(log, e => e.Message.StartsWith("System.ArgumentException: inner " + marker));
         }
 
         [Fact]
