@@ -15,14 +15,14 @@ namespace SchemaplicSrvSr.Tests
 {
     public class ProgramTests
     {
-        // Starts the exe alone in a new folder, under a terminal so that Ctrl+C reaches it as it reaches a user's.
+        // Starts the exe alone in a new folder, under a terminal and with no shell between, so that Ctrl+C reaches it as it reaches a user's.
         private static Process StartExe(string hubUrl, string command = "")
         {
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             string exe = typeof(SignalRService).Assembly.Location;
             File.Copy(exe, Path.Combine(folder, "SchemaplicSrvSr.exe"));
             File.WriteAllText(Path.Combine(folder, "SchemaplicSrvSr.exe.config"), File.ReadAllText(exe + ".config").Replace("http://localhost:8080", hubUrl));
-            var info = new ProcessStartInfo("script", "-qec \"mono SchemaplicSrvSr.exe " + command + "\" /dev/null")
+            var info = new ProcessStartInfo("script", "-qec \"exec mono SchemaplicSrvSr.exe " + command + "\" /dev/null")
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false,
