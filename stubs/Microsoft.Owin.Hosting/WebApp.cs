@@ -33,11 +33,16 @@ namespace Microsoft.Owin.Hosting
         public readonly CancellationTokenSource Disposing = new CancellationTokenSource();
         private readonly HttpListener m_Listener = new HttpListener();
 
-        public async void Listen(string prefix, AppFunc app)
+        // Starts listening before it returns, so that a port in use fails the start.
+        public void Listen(string prefix, AppFunc app)
         {
-            string pathBase = new Uri(prefix).AbsolutePath.TrimEnd('/');
             m_Listener.Prefixes.Add(prefix);
             m_Listener.Start();
+            Accept(new Uri(prefix).AbsolutePath.TrimEnd('/'), app);
+        }
+
+        private async void Accept(string pathBase, AppFunc app)
+        {
             while (!Disposing.IsCancellationRequested)
             {
                 HttpListenerContext context;
