@@ -66,7 +66,7 @@ namespace SchemaplicSrvSr.Tests
             {
                 var hub = connection.CreateHubProxy("FailingHub");
                 await connection.Start();
-                Assert.Contains(marker, (await Assert.ThrowsAnyAsync<Exception>(() => hub.Invoke("Fail", marker))).Message);
+                Assert.DoesNotContain(marker, (await Assert.ThrowsAnyAsync<Exception>(() => hub.Invoke("Fail", marker))).Message);
             }
             var log = Log();
             Assert.Contains(log, e => e.Message.StartsWith("System.InvalidOperationException: " + marker));

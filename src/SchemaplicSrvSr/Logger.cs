@@ -50,11 +50,6 @@ namespace SchemaplicSrvSr
                 log = msg + Environment.NewLine + ex.ToString();
             }
 
-            if (Environment.UserInteractive)
-            {
-                Console.WriteLine(log);
-            }
-
             Log(log, EventLogEntryType.Error, source);
         }
 

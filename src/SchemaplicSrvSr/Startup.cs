@@ -16,7 +16,7 @@ namespace SchemaplicSrvSr
             {
                 map.UseCors(CorsOptions.AllowAll);
                 var hubConfiguration = new HubConfiguration();
-                hubConfiguration.EnableDetailedErrors = true;
+                hubConfiguration.EnableDetailedErrors = false;
                 hubConfiguration.EnableJSONP = true;
 
                 map.RunSignalR(hubConfiguration);
