@@ -66,9 +66,7 @@ namespace SchemaplicSrvSr
                 source = GetSource();
             }
 
-            string sure = EnsureLogMessageLimit(message);
-
-            EventLog.WriteEntry(source, sure, entryType);
+            EventLog.WriteEntry(source, EnsureLogMessageLimit(message), entryType);
 
             if (Environment.UserInteractive)
             {
